@@ -24,7 +24,7 @@ public static class IxraRelPulseSetup {
     public static int Main() {
         string tempRoot = Path.Combine(Path.GetTempPath(), "ixrarel-pulse-setup-" + Guid.NewGuid().ToString("N"));
         try {
-            string executablePath = Process.GetCurrentProcess().MainModule.FileName;
+            string executablePath = typeof(IxraRelPulseSetup).Assembly.Location;
             using (FileStream source = File.OpenRead(executablePath)) {
                 long[] boundary = IxraRelPayloadBoundary.Read(source);
                 long payloadLength = boundary[1];
