@@ -86,13 +86,13 @@ public static class IxraRelPayloadBoundary {
         // The offset of data directory entry 4, the certificate table, from the start of the
         // optional header: 0x90 for PE32+ (magic 0x20b) and 0x80 for PE32 (magic 0x10b). Any other
         // magic is rejected.
-        int fileHeaderSize = magic == 0x020b ? 0x90 : magic == 0x010b ? 0x80 : -1;
-        if (fileHeaderSize < 0 || optionalHeaderSize < fileHeaderSize + 8 || optionalOffset + optionalHeaderSize > length) throw new InvalidDataException("PE_OPTIONAL_HEADER");
+        int certificateDirectoryOffset = magic == 0x020b ? 0x90 : magic == 0x010b ? 0x80 : -1;
+        if (certificateDirectoryOffset < 0 || optionalHeaderSize < certificateDirectoryOffset + 8 || optionalOffset + optionalHeaderSize > length) throw new InvalidDataException("PE_OPTIONAL_HEADER");
         // This reads NumberOfRvaAndSizes, which sits 36 bytes before data directory 4. Fewer than
         // 5 entries means there is no certificate table entry.
-        source.Position = optionalOffset + fileHeaderSize - 36;
+        source.Position = optionalOffset + certificateDirectoryOffset - 36;
         if (reader.ReadUInt32() < 5) throw new InvalidDataException("PE_DIRECTORY_COUNT");
-        source.Position = optionalOffset + fileHeaderSize;
+        source.Position = optionalOffset + certificateDirectoryOffset;
         long certificateOffset = reader.ReadUInt32();
         long certificateSize = reader.ReadUInt32();
         if ((certificateOffset == 0) != (certificateSize == 0)) throw new InvalidDataException("PE_CERTIFICATE_BOUNDS");
