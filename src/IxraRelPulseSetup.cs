@@ -121,7 +121,7 @@ public static class IxraRelPayloadBoundary {
             if (payloadLength <= 0 || payloadLength > footerOffset - (optionalOffset + optionalHeaderSize)) {
                 throw new InvalidDataException("PAYLOAD_BOUNDS");
             }
-            for (int actualPadding = 0; actualPadding < padding; actualPadding++) {
+            for (int paddingByte = 0; paddingByte < padding; paddingByte++) {
                 if (reader.ReadByte() != 0) throw new InvalidDataException("PAYLOAD_PADDING");
             }
             // The payload ends right where the footer begins. A 5000-byte payload before a footer
